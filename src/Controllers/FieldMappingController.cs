@@ -1,0 +1,61 @@
+/*
+ * Returns a form's data field mappings for one language as an OData-queryable list, after checking
+ * that the content is a form that allows its data to be exposed.
+ */
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Web.Http;
+using System.Web.OData;
+using System.Web.OData.Routing;
+using EPiServer.Forms.Core;
+using EPiServer.Forms.Helpers;
+using EPiServer.Forms.Implementation.Elements;
+using EPiServer.ServiceApi.Configuration;
+using EPiServer.ServiceLocation;
+using EPiServer.Web.Routing;
+using EPiServer.Core;
+using EPiServer.Forms.Core.Models;
+
+namespace EPiServer.Forms.ServiceApi.Controllers
+{
+    public class FieldMappingController : ODataController
+    {
+        /// <summary>
+        /// Resolved through the service locator when Service is read, so the repository needs no
+        /// constructor injection.
+        /// </summary>
+        private Injected<IFormRepository> _formRepository;
+
+        [ODataRoute("GetFieldMapping(Id={Id}, Language={Language})")]
+        [EnableQuery]
+        [AuthorizePermission("EPiServerServiceApi", "ReadAccess")]
+        public IHttpActionResult GetFieldMapping([FromODataUri]int Id, [FromODataUri]string Language)
+        {
+            var contentRef = new ContentReference(Id);
+            var content = contentRef.GetContent(Language);
+
+            // The cast yields null both when the content is not a form and when no content came
+            // back.
+            var definition = content as FormContainerBlock;
+            if (definition == null)
+            {
+                return NotFound();
+            }
+
+            if (!definition.AllowExposingDataFeeds)
+            {
+                // An empty header array means the 401 carries no authentication challenge.
+                return Unauthorized(new AuthenticationHeaderValue[0]);
+            }
+
+            // The mapping lookup is keyed by the content's GUID plus language, not by the numeric
+            // Id.
+            var formIdentity = new FormIdentity() { Guid = content.ContentGuid, Language = Language };
+            var mapping = _formRepository.Service.GetDataFieldMappings(formIdentity);
+
+            // AsQueryable lets EnableQuery apply the client's OData query options after the
+            // submission-id column is filtered out.
+            return Ok(mapping.Where(m => m.Name != "SYSTEMCOLUMN_SubmissionId").AsQueryable());
+        }
+    }
+}
