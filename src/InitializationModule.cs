@@ -41,11 +41,12 @@ namespace EPiServer.Forms.ServiceApi
             serviceConfigurationContext.Services.AddControllers(option => { option.Filters.Add<CustomExceptionFilter>(); })
                 .AddOData(option =>
                 {
-                    // The prefix must match the controllers' Route attributes so that OData can
-                    // bind their actions to this model, and SetMaxTop(100) rejects any request
-                    // with $top above 100.
+                    // The prefix matches the controllers' Route attributes, but the model declares
+                    // no functions, so their actions stay plain routes on which EnableQuery builds
+                    // a model of its own; the options therefore allow the query options that this
+                    // model enables, and SetMaxTop(100) rejects any request with $top above 100.
                     option.AddRouteComponents("EPiServer.Forms.ServiceApi", GetODataModel())
-                        .SetMaxTop(100);
+                        .Select().Count().Filter().OrderBy().SetMaxTop(100);
                 });
             ConfigApiAuthentication(serviceConfigurationContext);
         }

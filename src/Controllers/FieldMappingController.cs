@@ -3,22 +3,21 @@
  * that the content is a form that allows its data to be exposed.
  */
 using System.Linq;
-using System.Net.Http.Headers;
-using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using EPiServer.AddOns.Helpers;
 using EPiServer.Forms.Core;
-using EPiServer.Forms.Helpers;
 using EPiServer.Forms.Implementation.Elements;
 using EPiServer.ServiceApi.Configuration;
 using EPiServer.ServiceLocation;
-using EPiServer.Web.Routing;
 using EPiServer.Core;
 using EPiServer.Forms.Core.Models;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.OData.Formatter;
+using Microsoft.AspNetCore.OData.Query;
 
 namespace EPiServer.Forms.ServiceApi.Controllers
 {
-    public class FieldMappingController : ODataController
+    [Route("EPiServer.Forms.ServiceApi/")]
+    public class FieldMappingController : FormODataControllerBase
     {
         /// <summary>
         /// Resolved through the service locator when Service is read, so the repository needs no
@@ -26,13 +25,13 @@ namespace EPiServer.Forms.ServiceApi.Controllers
         /// </summary>
         private Injected<IFormRepository> _formRepository;
 
-        [ODataRoute("GetFieldMapping(Id={Id}, Language={Language})")]
         [EnableQuery]
         [AuthorizePermission("EPiServerServiceApi", "ReadAccess")]
-        public IHttpActionResult GetFieldMapping([FromODataUri]int Id, [FromODataUri]string Language)
+        [HttpGet("GetFieldMapping(Id={Id},Language={Language})")]
+        public IActionResult GetFieldMapping([FromODataUri]int Id, [FromODataUri]string Language)
         {
             var contentRef = new ContentReference(Id);
-            var content = contentRef.GetContent(Language);
+            var content = contentRef.GetContent(true, Language);
 
             // The cast yields null both when the content is not a form and when no content came
             // back.
@@ -44,8 +43,7 @@ namespace EPiServer.Forms.ServiceApi.Controllers
 
             if (!definition.AllowExposingDataFeeds)
             {
-                // An empty header array means the 401 carries no authentication challenge.
-                return Unauthorized(new AuthenticationHeaderValue[0]);
+                return Unauthorized();
             }
 
             // The mapping lookup is keyed by the content's GUID plus language, not by the numeric

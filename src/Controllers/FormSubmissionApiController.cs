@@ -8,7 +8,7 @@ using EPiServer.AddOns.Helpers;
 using EPiServer.Forms.ServiceApi.Models.Internal;
 using EPiServer.Forms.ServiceApi.Services.Internal;
 using EPiServer.ServiceApi.Controllers;
-using EPiServer.Web.Mvc;
+using EPiServer.ServiceApi.Configuration;
 using Microsoft.AspNetCore.Mvc;
 using System;
 
