@@ -102,7 +102,10 @@ namespace EPiServer.Forms.ServiceApi.Tests
         {
             var response = await _client.GetAsync(Prefix + path);
             Assert.Equal(status, response.StatusCode);
-            Assert.Equal(message ?? "", message == null ? "" : await response.Content.ReadAsStringAsync());
+            if (message != null)
+            {
+                Assert.Equal(message, await response.Content.ReadAsStringAsync());
+            }
         }
     }
 }
