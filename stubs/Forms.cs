@@ -170,9 +170,10 @@ namespace EPiServer.Forms.Core
                     : matches.OrderBy(submission => Value(submission, column.ColumnName), Comparer<object>.Default);
             }
 
+            var sorted = matches.ToList();
             var (first, last) = (itemRange.Start ?? 0, itemRange.End ?? int.MaxValue);
-            totalItems = new ItemRange { Total = matches.Count() };
-            return matches.Where((submission, index) => index >= first && index <= last).ToList();
+            totalItems = new ItemRange { Total = sorted.Count };
+            return sorted.Where((submission, index) => index >= first && index <= last).ToList();
         }
 
         private StoredForm Form(FormIdentity formIden) => Find(form => form.ContentGuid == formIden.Guid);
