@@ -43,11 +43,11 @@ namespace EPiServer.Forms.ServiceApi.Tests
         }
 
         [Fact]
-        public void CustomExceptionFilterTurnsOnlyFormServiceApiExceptionsIntoA500WithTheirText()
+        public void CustomExceptionFilterTurnsOnlyFormServiceApiExceptionsIntoA500WithTheirMessageAlone()
         {
             var thrown = Record.Exception(() => new SubmissionRequest(null, 20, 0, null, null, "", true));
             var result = Assert.IsType<ContentResult>(Filter(thrown).Result);
-            Assert.Equal((500, thrown.ToString()), (result.StatusCode, result.Content));
+            Assert.Equal((500, "Invalid parameter. 'Id' is not valid"), (result.StatusCode, result.Content));
 
             Assert.Null(Filter(new InvalidOperationException()).Result);
         }

@@ -82,9 +82,9 @@ namespace EPiServer.Forms.ServiceApi.Controllers
                 return NotFound();
             }
 
-            // The Id value is parsed from its string form, and anything that is not an integer
-            // gives 404 rather than 400.
-            if (!int.TryParse(parameters["Id"].ToString(), out var id))
+            // The Id value is parsed from its string form, and a missing Id or anything that is not
+            // an integer gives 404 rather than 400.
+            if (!int.TryParse(parameters.GetValueOrDefault("Id")?.ToString(), out var id))
             {
                 return NotFound();
             }

@@ -14,7 +14,7 @@ namespace EPiServer.Forms.ServiceApi.Models.Internal
         public SubmissionRequest(FormIdentity formIden, int top, int skip, DateTime? beginDate, DateTime? endDate, string sortColumnName, bool sortDescending)
         {
             // A null identity throws FormServiceApiException, which CustomExceptionFilter returns
-            // as a 500 with the exception text.
+            // as a 500 with the exception message.
             FormIden = formIden ?? throw new FormServiceApiException("Invalid parameter. 'Id' is not valid");
             Skip = skip;
             Top = top;

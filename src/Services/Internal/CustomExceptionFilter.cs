@@ -1,7 +1,6 @@
 /*
- * Turns FormServiceApiException into an HTTP 500 whose body is the exception's full ToString()
- * text, stack trace included. Every other exception is left unhandled and continues up the normal
- * pipeline.
+ * Turns FormServiceApiException into an HTTP 500 whose body is the exception's message alone.
+ * Every other exception is left unhandled and continues up the normal pipeline.
  */
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -19,7 +18,7 @@ namespace EPiServer.Forms.ServiceApi.Services.Internal
                 case FormServiceApiException:
                     context.Result = new ContentResult()
                     {
-                        Content = context.Exception.ToString(),
+                        Content = context.Exception.Message,
                         StatusCode = (int)HttpStatusCode.InternalServerError,
                     };
                     break;
