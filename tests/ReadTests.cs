@@ -1,5 +1,5 @@
 /*
- * The reading jobs through the example host on its sample data: the forms list, a form's
+ * The read requests through the example host on its sample data: the forms list, a form's
  * submissions, friendly names and field mappings, the paged submissions, the refusals of each,
  * and the OData query options on the lists.
  */
